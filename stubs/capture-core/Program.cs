@@ -34,6 +34,8 @@ static class Program
             var options = ParseOptions(args);
             var devices = FindDevices(options);
             string filter = BuildFilter(options);
+            long duration = options.TryGetValue("--duration", out var d) ? Number(d, "--duration") : 0;
+            long maxBytes = options.TryGetValue("--max-size-mb", out var m) ? Number(m, "--max-size-mb") * 1024 * 1024 : 0;
             if (options.ContainsKey("--validate"))
             {
                 foreach (var (_, device) in devices)
@@ -41,10 +43,10 @@ static class Program
                     Open(device, filter);
                     device.Close();
                 }
-                Report(new { type = "valid", message = filter.Length == 0 ? "No filter" : "Filter: " + filter });
+                Report(new { type = "valid", message = "Filter: " + filter });
                 return 0;
             }
-            return Capture(options, devices, filter);
+            return Capture(devices, filter, duration, maxBytes, options["--output"]);
         }
         catch (CoreException ex)
         {
@@ -177,12 +179,8 @@ static class Program
         }
     }
 
-    static int Capture(Dictionary<string, string> options, List<(int Index, LibPcapLiveDevice Device)> devices, string filter)
+    static int Capture(List<(int Index, LibPcapLiveDevice Device)> devices, string filter, long duration, long maxBytes, string output)
     {
-        long duration = options.TryGetValue("--duration", out var d) ? Number(d, "--duration") : 0;
-        long maxBytes = options.TryGetValue("--max-size-mb", out var m) ? Number(m, "--max-size-mb") * 1024 * 1024 : 0;
-        string output = options["--output"];
-
         var gate = new object();
         var stop = new ManualResetEventSlim();
         string? reason = null;

@@ -26,7 +26,7 @@ public class CaptureMonitorTests
         monitor.Stopped += m => { events.Enqueue("stopped"); last.TrySetResult(m); };
         monitor.Error += m => { events.Enqueue("error"); last.TrySetResult(m); };
 
-        monitor.Start(CorePath, $"--ifidx {Loopback} {filter} --max-size-mb 10 --output \"{pcap}\"");
+        monitor.Start(CorePath, $"--ifidx {Loopback} {filter} --output \"{pcap}\"");
         await started.Task.WaitAsync(TimeSpan.FromSeconds(20));
         whileRunning(monitor);
         var message = await last.Task.WaitAsync(TimeSpan.FromSeconds(20));
@@ -37,13 +37,17 @@ public class CaptureMonitorTests
     static void Send(int port, string payload, int count)
     {
         using var udp = new UdpClient();
-        for (int i = 0; i < count; i++) udp.Send(Encoding.ASCII.GetBytes(payload), "127.0.0.1", port);
+        for (int i = 0; i < count; i++)
+        {
+            udp.Send(Encoding.ASCII.GetBytes(payload), "127.0.0.1", port);
+            Thread.Sleep(5); // paced, so that the kernel's capture buffer drops nothing
+        }
     }
 
     [Fact]
     public async Task CaptureWritesOnlyMatchingPacketsAndStopsOnRequest()
     {
-        var (events, last, pcap) = await Capture("--protocol udp --destination-port 47311", monitor =>
+        var (events, last, pcap) = await Capture("--protocol udp --destination-port 47311 --max-size-mb 10", monitor =>
         {
             Send(47311, "match!", 5);
             Send(47312, "other!", 3);
@@ -70,10 +74,15 @@ public class CaptureMonitorTests
     }
 
     [Fact]
-    public async Task CaptureStopsWhenTheDurationIsReached()
+    public async Task CaptureStopsWhenTheDurationOrTheMaxSizeIsReached()
     {
         var (_, last, _) = await Capture("--protocol tcp --duration 1", _ => { });
         Assert.Equal("duration reached", last.reason);
+
+        (_, last, var pcap) = await Capture("--protocol udp --destination-port 47313 --duration 60 --max-size-mb 1",
+            _ => Send(47313, new string('x', 30000), 40));
+        Assert.Equal("max file size reached", last.reason);
+        Assert.InRange(pcap.Length, 1024 * 1024, 1024 * 1024 + 30100);
     }
 
     [Fact]
