@@ -197,6 +197,7 @@ static class Program
         {
             foreach (var (index, device) in devices)
             {
+                string iface = index.ToString();
                 Open(device, filter);
                 device.OnPacketArrival += (_, e) =>
                 {
@@ -208,7 +209,7 @@ static class Program
                         packets++;
                         bytes += raw.Data.Length;
                         fileSize += 16 + raw.Data.Length;
-                        ifaces[index.ToString()] += raw.Data.Length;
+                        ifaces[iface] += raw.Data.Length;
                         if (maxBytes > 0 && fileSize >= maxBytes) RequestStop("max file size reached");
                     }
                 };
