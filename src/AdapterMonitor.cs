@@ -38,9 +38,8 @@ public class AdapterMonitor
         var list = new List<AdapterInfo>();
         foreach (var ni in NetworkInterface.GetAllNetworkInterfaces())
         {
-            if (ni.OperationalStatus != OperationalStatus.Up) continue;
+            if (ni.OperationalStatus != OperationalStatus.Up || !ni.Supports(NetworkInterfaceComponent.IPv4)) continue;
             var ipv4 = ni.GetIPProperties().GetIPv4Properties();
-            if (ipv4 == null) continue;
             list.Add(new AdapterInfo { Name = ni.Name, IfIndex = ipv4.Index, NetworkInterface = ni });
         }
         return list;

@@ -103,8 +103,9 @@ static class Program
         int? wanted = options.TryGetValue("--ifidx", out var text) ? (int)Number(text, "--ifidx") : null;
         foreach (var ni in NetworkInterface.GetAllNetworkInterfaces())
         {
+            if (!ni.Supports(NetworkInterfaceComponent.IPv4)) continue;
             var ipv4 = ni.GetIPProperties().GetIPv4Properties();
-            if (ipv4 == null || (wanted == null ? ni.OperationalStatus != OperationalStatus.Up : ipv4.Index != wanted)) continue;
+            if (wanted == null ? ni.OperationalStatus != OperationalStatus.Up : ipv4.Index != wanted) continue;
             var device = LibPcapLiveDeviceList.Instance.FirstOrDefault(d => d.Name.EndsWith(ni.Id, StringComparison.OrdinalIgnoreCase));
             if (device != null) found.Add((ipv4.Index, device));
         }
