@@ -103,7 +103,8 @@ namespace NexusPacketSniffer
             if (!_licenseManager.IsBlacklistValid)
             {
                 // When this check fails the constructor returns right after asking the application
-                // to shut down, so the events, timer and labels below are never set up.
+                // to shut down, so the events, timer and labels below are never set up. The shutdown
+                // still closes this window and runs OnClosing, which then finds no timer to stop.
                 MessageBox.Show("系統組態元件毀損或遺失 (netconfig.bin)，請重新安裝程式。", "系統錯誤", MessageBoxButton.OK, MessageBoxImage.Error);
                 System.Windows.Application.Current.Shutdown();
                 return;
@@ -1342,7 +1343,7 @@ namespace NexusPacketSniffer
             }
             else
             {
-                _statsTimer.Stop();
+                _statsTimer?.Stop();
                 base.OnClosing(e);
             }
         }
