@@ -1600,8 +1600,9 @@ namespace NexusPacketSniffer
 
         /// <summary>
         /// Opens the license dialog as a modal window; if it reports success, the limits are
-        /// applied again and the form is re-enabled so the custom size box follows the new license
-        /// state.
+        /// applied again. With no capture running the form is re-enabled so the custom size box
+        /// follows the new license state; during a capture the form stays off and Stop on, and the
+        /// Stopped or Error handler's ToggleControls(true) enables the box when the capture ends.
         /// </summary>
         private void MenuLicInput_Click(object sender, RoutedEventArgs e)
         {
@@ -1612,7 +1613,7 @@ namespace NexusPacketSniffer
             if (lw.ShowDialog() == true)
             {
                 ApplyLicenseRestrictions();
-                ToggleControls(true);
+                ToggleControls(!_captureMonitor.IsRunning);
             }
         }
 
