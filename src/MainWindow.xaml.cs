@@ -786,8 +786,9 @@ namespace NexusPacketSniffer
             if (ChkDstLocal.IsChecked == true) argsList.Add("--destination-local");
             if (ChkExcludeBroadcast.IsChecked == true) argsList.Add("--exclude-broadcast");
 
-            // IP and port values are passed as typed after trimming; only the output path below is
-            // wrapped in quotes.
+            // IP values are passed as typed after trimming. Port lists may hold a space after a
+            // comma, so they are wrapped in quotes like the output path below and reach the core as
+            // one argument each.
             if (!string.IsNullOrWhiteSpace(TxtSourceIp.Text)) argsList.Add("--source-ip " + TxtSourceIp.Text.Trim());
             if (!string.IsNullOrWhiteSpace(TxtDestinationIp.Text)) argsList.Add("--destination-ip " + TxtDestinationIp.Text.Trim());
 
@@ -797,9 +798,9 @@ namespace NexusPacketSniffer
                 argsList.Add($"--protocol {protoItem.Tag}");
             }
 
-            if (!string.IsNullOrEmpty(TxtAnyPort.Text)) argsList.Add("--ports " + TxtAnyPort.Text.Trim());
-            if (!string.IsNullOrEmpty(TxtSourcePort.Text)) argsList.Add("--source-port " + TxtSourcePort.Text.Trim());
-            if (!string.IsNullOrEmpty(TxtDestinationPort.Text)) argsList.Add("--destination-port " + TxtDestinationPort.Text.Trim());
+            if (!string.IsNullOrEmpty(TxtAnyPort.Text)) argsList.Add("--ports \"" + TxtAnyPort.Text.Trim() + "\"");
+            if (!string.IsNullOrEmpty(TxtSourcePort.Text)) argsList.Add("--source-port \"" + TxtSourcePort.Text.Trim() + "\"");
+            if (!string.IsNullOrEmpty(TxtDestinationPort.Text)) argsList.Add("--destination-port \"" + TxtDestinationPort.Text.Trim() + "\"");
 
             if (ComboDuration.SelectedItem is ComboBoxItem durItem)
             {

@@ -58,8 +58,8 @@ static class Program
     static void Report(object message) => Console.WriteLine(JsonSerializer.Serialize(message));
 
     /// <summary>
-    /// The words after an option up to the next option are its value, joined without spaces, so
-    /// "--ports 80, 443" gives "80,443".
+    /// A valued option takes the one argument after it, so a list with spaces comes quoted:
+    /// --ports "80, 443" gives "80, 443", while --ports 80, 443 leaves 443 unexpected.
     /// </summary>
     static Dictionary<string, string> ParseOptions(string[] args)
     {
@@ -75,7 +75,8 @@ static class Program
             }
             else if (current != null)
             {
-                options[current] += arg;
+                options[current] = arg;
+                current = null;
             }
             else
             {

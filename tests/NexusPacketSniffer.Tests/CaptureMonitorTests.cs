@@ -88,7 +88,7 @@ public class CaptureMonitorTests
     [Fact]
     public async Task ValidateFilterAcceptsGoodArgumentsAndReportsWhyNot()
     {
-        var good = await CaptureMonitor.ValidateFilter(CorePath, $"--ifidx {Loopback} --source-ip 127.0.* --protocol tcpudp --ports 80, 443");
+        var good = await CaptureMonitor.ValidateFilter(CorePath, $"--ifidx {Loopback} --source-ip 127.0.* --protocol tcpudp --ports \"80, 443\"");
         Assert.True(good.Item1, good.Item2);
 
         var noAdapter = await CaptureMonitor.ValidateFilter(CorePath, "--ifidx 99999 --protocol allip");
