@@ -834,13 +834,16 @@ namespace NexusPacketSniffer
             AddLog("Validating capture filter...");
 
             // ValidateFilter receives the core path and the preview arguments and returns a
-            // success flag and a message. Awaiting it keeps the window responsive; on failure the
-            // status reverts and no capture starts.
+            // success flag and a message. Awaiting it keeps the window responsive, so the form is
+            // turned off first and Start cannot be clicked again meanwhile; on failure the status
+            // and the form revert and no capture starts.
+            ToggleControls(false);
             var validation = await CaptureMonitor.ValidateFilter(corePath, previewArgs);
             if (!validation.Item1)
             {
                 MessageBox.Show((_trans.IsChinese ? "核心篩選條件驗證失敗：" : "Core filter validation failed: ") + validation.Item2, _trans.TitleWarning, MessageBoxButton.OK, MessageBoxImage.Error);
                 UpdateStatusUI(_trans.StatusWait, System.Windows.Media.Brushes.SlateGray);
+                ToggleControls(true);
                 return;
             }
 
@@ -863,8 +866,8 @@ namespace NexusPacketSniffer
                     TxtActiveAdapters.Text = _trans.IsChinese ? "全部網卡 (等待流量...)" : "All adapters (waiting for traffic...)";
                 }
 
-                // Controls are disabled before Start so settings cannot change and Start cannot be
-                // pressed twice. If launching throws, the catch turns them back on.
+                // The form is already off since validation; this turns Stop on again in case it was
+                // clicked while nothing ran yet. If launching throws, the catch turns the form back on.
                 ToggleControls(false);
                 _captureMonitor.Start(corePath, fullArgs);
             }
