@@ -150,7 +150,8 @@ namespace NexusPacketSniffer
 
         /// <summary>
         /// Rewrites every fixed label from the current translation. It runs at startup and on each
-        /// language switch, and ends by resetting the status line to the waiting text.
+        /// language switch, and ends by setting the status line to the capturing text while a capture
+        /// runs and to the waiting text otherwise.
         /// </summary>
         private void InitializeLanguageText()
         {
@@ -184,7 +185,8 @@ namespace NexusPacketSniffer
             LblActiveAdapters.Text = _trans.LabelActiveAdapters;
             TxtActiveAdapters.Text = "N/A";
 
-            UpdateStatusUI(_trans.StatusWait, System.Windows.Media.Brushes.SlateGray);
+            if (_captureMonitor.IsRunning) UpdateStatusUI(_trans.StatusCapturing, TealBrush);
+            else UpdateStatusUI(_trans.StatusWait, System.Windows.Media.Brushes.SlateGray);
         }
 
         /// <summary>
