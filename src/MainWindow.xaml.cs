@@ -500,8 +500,7 @@ namespace NexusPacketSniffer
         {
             if (ComboMaxFile.SelectedItem is ComboBoxItem item)
             {
-                var tag = item.Tag;
-                if (tag is int val)
+                if (item.Tag is int val)
                 {
                     if (val == 0)
                     {
@@ -989,7 +988,7 @@ namespace NexusPacketSniffer
                         TxtCapturedSpeed.Text = FormatSpeed(capturedBps);
                     }
                 }
-                _lastCoreBytes = (double)msg.bytes;
+                _lastCoreBytes = msg.bytes;
                 _lastCoreTime = now;
             });
         }
