@@ -433,7 +433,7 @@ namespace NexusPacketSniffer
         {
             if (ChkLocalOnly.IsChecked == true)
             {
-                // Local Only - Source/Dest/FilterDst both disabled
+                // Local only: both IP boxes cleared and disabled, destination-local unchecked
                 TxtSourceIp.Text = "";
                 TxtSourceIp.IsEnabled = false;
                 TxtDestinationIp.Text = "";
@@ -444,7 +444,7 @@ namespace NexusPacketSniffer
             {
                 // Empty or normal mode
                 TxtSourceIp.IsEnabled = true;
-                // Re-enable TxtDestinationIp unless FilterDstLocal is checked
+                // Re-enable TxtDestinationIp unless ChkDstLocal is checked
                 if (ChkDstLocal.IsChecked != true)
                 {
                     // The destination box stays disabled while destination-local is checked,
@@ -464,7 +464,7 @@ namespace NexusPacketSniffer
         {
             if (ChkDstLocal.IsChecked == true)
             {
-                // Filter Dst Only - Local is checked, DestinationIp disabled
+                // Destination-local checked: TxtDestinationIp cleared and disabled
                 TxtDestinationIp.Text = "";
                 TxtDestinationIp.IsEnabled = false;
                 ChkLocalOnly.IsChecked = false;
